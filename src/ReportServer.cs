@@ -101,7 +101,22 @@ namespace Briviria.RyServer
 
 		private IMap ExecCommand(IDictionary Params, Stream output)
 		{
-			return null;
+			// As Process does for a request: the engine logs through this thread and answers
+			// into the given stream.
+			SysHandler sysHandler = new SysHandlerClass();
+			bool registered = SystemLog.Put(sysHandler);
+			try
+			{
+				sysHandler.SetCallbackInstance(new IAPICallback_SinkHelper(output == null ? Stream.Null : output));
+				TMap mrp = new TMap();
+				Dict2Map(Params, mrp);
+				sysHandler.SetSysDB(cSysDBPath, "Access Miratix Report Server From .NET.");
+				return new MapWraper(sysHandler.Perform(mrp));
+			}
+			finally
+			{
+				if(registered) SystemLog.Put(null);
+			}
 		}
 
 		/// <summary>

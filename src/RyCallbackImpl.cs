@@ -301,7 +301,7 @@ namespace Briviria.RyServer
 
 		public void RequestGetHeader(string HeaderName, out string Value)
 		{
-			throw new Exception("The method or operation is not implemented.");
+			Value = "";
 		}
 
 		#endregion

@@ -506,15 +506,12 @@ namespace Briviria.RyServer
 
 		/// <summary>
 		/// 返回 ServerContext
-		/// 注意： 该 ServerContext 是转换后的子类
 		/// </summary>
-		protected ServerContext ServerContext
+		protected IServerContext ServerContext
 		{
 			get
 			{
-				// The cast assumes the context is a ServerContext; a ServerContextWraper that is
-				// not one makes this throw.
-				return (ServerContext)svrCtx;
+				return svrCtx;
 			}
 		}
 

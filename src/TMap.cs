@@ -98,6 +98,16 @@ namespace Briviria.RyServer
 			return HT[Name];
 		}
 
+		object Briviria.RyServerProxy.IMap.get_Item(string Name)
+		{
+			return GetValue(Name);
+		}
+
+		void Briviria.RyServerProxy.IMap.set_Item(string Name, object Value)
+		{
+			SetValue(Name,Value);
+		}
+
 		public object this[string Name]
 		{
 			get
