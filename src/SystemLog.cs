@@ -130,6 +130,8 @@ public class SystemLog
 	public static void WriteFile(string fileName,string input)
 	{
 		FileStream fs = new FileStream(fileName,FileMode.OpenOrCreate,FileAccess.ReadWrite);
+		// At the end before the writer is made, so only a new file starts with the UTF-8 mark.
+		fs.Seek(0,SeekOrigin.End);
 		StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
 
 		// Appends at the end of the file. Each entry is a time and date line, the input, then a

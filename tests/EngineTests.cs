@@ -117,6 +117,7 @@ namespace Briviria.RyServer.Tests
 			SystemLog.WriteFile(file, "second");
 
 			string[] lines = File.ReadAllLines(file);
+			Assert.Equal(-1, File.ReadAllText(file).IndexOf('\uFEFF'));
 			File.Delete(file);
 			Assert.Equal(6, lines.Length);
 			Assert.EndsWith(DateTime.Now.ToLongDateString() + " ", lines[3]);
