@@ -185,17 +185,11 @@ namespace Briviria.RyServerProxy
 			try
 			{
 				if(string.Compare("true", context.GetParameter("MR_BinaryPost"), true) == 0)
-				{
 					EchoPost(result);
-					return result;
-				}
-				Run(context.GetParameter("MRCMD") ?? context.GetParameter("MR_Perform"), Params, context, result);
-				if(ClientAlive())
+				else
 				{
-					StringBuilder text = new StringBuilder();
-					result.Write(text);
-					callback.ResponseSetContentType("text/plain; charset=utf-8");
-					callback.ResponseWrite(text.ToString());
+					Run(context.GetParameter("MRCMD") ?? context.GetParameter("MR_Perform"), Params, context, result);
+					WriteText(result);
 				}
 			}
 			catch(Exception e)
@@ -209,6 +203,15 @@ namespace Briviria.RyServerProxy
 			}
 			callback.ResponseFlush();
 			return result;
+		}
+
+		private void WriteText(EngineMap result)
+		{
+			if(!ClientAlive()) return;
+			StringBuilder text = new StringBuilder();
+			result.Write(text);
+			callback.ResponseSetContentType("text/plain; charset=utf-8");
+			callback.ResponseWrite(text.ToString());
 		}
 
 		private bool ClientAlive()
@@ -238,7 +241,6 @@ namespace Briviria.RyServerProxy
 				callback.ResponseSetContentType("application/octet-stream");
 				callback.ResponseBinaryWrite(body.ToArray());
 			}
-			callback.ResponseFlush();
 		}
 
 		private void Run(string command, IMap p, EngineContext context, EngineMap result)
