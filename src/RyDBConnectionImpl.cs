@@ -262,13 +262,18 @@ namespace Briviria.RyServer
 
 			}
 
+			// Derived names may carry the provider's prefix, e.g. "@id"; the map holds "id".
+			char pc = ParamPrefix();
 			foreach(System.Data.IDbDataParameter parm in cmd.Parameters)
 			{
 				//只处理输入参数
 				if (parm.Direction == ParameterDirection.Input || parm.Direction == ParameterDirection.InputOutput)
 				{
 					//计算出的名
-					object oVal = Params.get_Item(parm.ParameterName);
+					string name = parm.ParameterName;
+					if(name.Length>0 && name[0]==pc)
+						name = name.Substring(1);
+					object oVal = Params.get_Item(name);
 					parm.Value = oVal;
 				}
 			}
@@ -382,7 +387,7 @@ namespace Briviria.RyServer
 		{
 			//用 conn = null 或 conn 未打开判断是不是第一次连接，如果
 			//不正确会出现测试把连接关掉的情况 
-			bool hadOpen = (conn!=null && conn.State==ConnectionState.Closed);
+			bool hadOpen = (conn==null || conn.State==ConnectionState.Closed);
 
 			try
 			{

@@ -32,12 +32,12 @@ public class SystemLog
 	}
 
 	//Require synchronized
-	private static Hashtable FLogList = null;
+	private static Hashtable FLogList = new Hashtable();
 	public static Hashtable LogList
 	{
 		get
 		{
-			// The table is created on first use.
+			// The table is made with the class, so every thread locks the same one.
 			if (FLogList == null) FLogList = new Hashtable();
 			return FLogList;
 		}

@@ -127,6 +127,20 @@ namespace Briviria.RyServer.Tests
 		}
 	}
 
+	/// <summary>
+	/// Names the derived parameters with '@', as SQL Server's provider does.
+	/// </summary>
+	public class AtPrefixHandler : PgHandler
+	{
+		public override bool DeriveParameters(IDbCommand command)
+		{
+			base.DeriveParameters(command);
+			foreach(IDataParameter p in command.Parameters)
+				p.ParameterName = "@" + p.ParameterName;
+			return true;
+		}
+	}
+
 	public class TakeOverHandler : PgHandler
 	{
 		public override bool BeforeParseSql(IDbCommand cmd, IMap Params)

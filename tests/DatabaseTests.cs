@@ -35,6 +35,8 @@ namespace Briviria.RyServer.Tests
 
 			result = Engine.Run(out text, "MR_Perform", "Execute", "MR_Report", "stock", "min_qty", 10);
 			Assert.Equal("[Data]\nitem\tqty\ngear\t12\nbolt\t50\nRowCount=2\n", text);
+			Engine.Run(out text, "MR_Perform", "Execute", "MR_Report", "stockat", "min_qty", 10);
+			Assert.Equal("[Data]\nitem\tqty\ngear\t12\nbolt\t50\nRowCount=2\n", text);
 		}
 
 		[Fact]

@@ -36,7 +36,7 @@ namespace Briviria.RyServer.Tests
 
 			Assert.Equal("Orders", reports["orders"]);
 			Assert.Equal("Echo", reports["echo"]);
-			Assert.Equal(8, reports.Count);
+			Assert.Equal(9, reports.Count);
 		}
 
 		[Fact]
