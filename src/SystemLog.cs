@@ -38,7 +38,6 @@ public class SystemLog
 		get
 		{
 			// The table is made with the class, so every thread locks the same one.
-			if (FLogList == null) FLogList = new Hashtable();
 			return FLogList;
 		}
 	}
