@@ -104,7 +104,6 @@ namespace Briviria.RyServer
 				aType == typeof(System.Int16)   ||
 				aType == typeof(System.Int32)   ||
 				aType == typeof(System.Int64)	||
-				aType == typeof(System.Int32)	||
 				aType == typeof(System.UInt16)  ||
 				aType == typeof(System.UInt32)	||
 				aType == typeof(System.UInt64))
@@ -194,10 +193,9 @@ namespace Briviria.RyServer
 			for(;reader.Read();rows++)
 			{
 				//复制数据
-				System.Data.IDataRecord dr = reader;
-				for(int i = 0 ; i < dr.FieldCount ; i++)
+				for(int i = 0 ; i < reader.FieldCount ; i++)
 				{
-					rowValue[i] = dr[i];
+					rowValue[i] = reader[i];
 				}
 
 				//写入内存数据库
