@@ -279,24 +279,20 @@ namespace Briviria.RyServer
 				Encoding encType = request.ContentEncoding;
 				mrp.SetValue("MR_RequestEncoding", encType.WebName);
 
-				mrp.SetValue("MRIP_RemoteAddress", request.ServerVariables.Get("REMOTE_ADDR"));
 				//#*Mapping all query strings to TMapHandler.
-				string n;
 				// Query values go in first, so a form field overwrites a query parameter with the
 				// same name. Form fields are skipped when MR_BinaryPost is "true" in any letter
 				// case.
 				foreach(string key in request.QueryString.AllKeys)
 				{
-					n = key;
-					mrp.SetValue(n, request.QueryString[n]);
+					mrp.SetValue(key, request.QueryString[key]);
 				}
 				if(string.Compare("true", request["MR_BinaryPost"], true) != 0)
 				{
 			
 					foreach(string key in request.Form.AllKeys)
 					{
-						n = key;
-						mrp.SetValue(n, request.Form[n]);
+						mrp.SetValue(key, request.Form[key]);
 					}
 				}
 
