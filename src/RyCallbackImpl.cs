@@ -17,12 +17,8 @@ namespace Briviria.RyServer
 				// and row set must be assigned before Execute runs.
 				DefaultDataAdapter adapter = (DefaultDataAdapter)Util.CreateInstance(AssemblyName, ClassName);
 
-				ServerContextWraper CtxWraper = new ServerContextWraper(Context);
-				RowSetWraper RowSetWraper = new RowSetWraper(RowSet);
-				
-				
-				adapter.svrCtx = CtxWraper;
-				adapter.rowset = RowSetWraper;
+				adapter.svrCtx = new ServerContextWraper(Context);
+				adapter.rowset = new RowSetWraper(RowSet);
 
 				adapter.Execute();
 			}
@@ -68,9 +64,7 @@ namespace Briviria.RyServer
 					obj = Util.CreateInstance(AssemblyName,ClassName);
 				}
 				// DBConn throws if obj does not derive from DefaultConnectionHandler.
-				Briviria.RyServer.DBConn DBConnectValue = new Briviria.RyServer.DBConn(obj,Context,ConnectionString);
-						
-				DBValue = (Briviria.RyServerProxy.IDBConnection)DBConnectValue;
+				DBValue = new DBConn(obj,Context,ConnectionString);
 			}
 			catch(Exception e)
 			{
