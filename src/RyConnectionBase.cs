@@ -60,7 +60,7 @@ namespace Briviria.RyServer
 			// must run after GetConnection.
 			if(conn == null) return null;
 			Type T = conn.GetType();
-			Type[] pT = {typeof(string),new string[0].GetType()};
+			Type[] pT = {typeof(string),typeof(string[])};
 			// The method is looked up by reflection, which needs no compile-time reference to the
 			// provider type. The signature matched is GetSchema(string, string[]).
 			MethodInfo MI = T.GetMethod("GetSchema", pT);

@@ -24,7 +24,7 @@ namespace Briviria.RyServer
 			{
 				if(!(handler is DefaultConnectionHandler))
 				{
-					error = "Class " + handler.GetType() + " must implement " + typeof(DefaultConnectionHandler).ToString() + ".";
+					error = "Class " + handler.GetType() + " must implement " + typeof(DefaultConnectionHandler) + ".";
 					SystemLog.WriteError(error);
 					throw new Exception(error);
 				}
@@ -273,8 +273,7 @@ namespace Briviria.RyServer
 					string name = parm.ParameterName;
 					if(name.Length>0 && name[0]==pc)
 						name = name.Substring(1);
-					object oVal = Params.get_Item(name);
-					parm.Value = oVal;
+					parm.Value = Params.get_Item(name);
 				}
 			}
 		}
