@@ -133,9 +133,7 @@ public class SystemLog
 		fs.Seek(0,SeekOrigin.End);
 		StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
 
-		// Appends at the end of the file. Each entry is a time and date line, the input, then a
-		// dashed separator.
-		sw.BaseStream.Seek(0,SeekOrigin.End);   //end
+		// Each entry is a time and date line, the input, then a dashed separator.
 		sw.Write("{0} {1} \n",DateTime.Now.ToLongTimeString(),DateTime.Now.ToLongDateString());
 		sw.Write(input + "\n");
 
